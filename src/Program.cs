@@ -14,12 +14,16 @@ namespace SetupEXE
     {
         /// <summary>
         /// MsiGetProductInfo returns a Win32 error code, with 0 meaning success. cchValueBuf passes
-        /// the buffer size in characters and comes back holding the value's length.
+        /// the buffer size in characters and comes back holding the value's length. It takes a product
+        /// code, which MsiEnumRelatedProducts writes to a 39-character buffer for an upgrade code.
         /// </summary>
         internal static class NativeMethods
         {
             [System.Runtime.InteropServices.DllImport("msi.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
             internal extern static int MsiGetProductInfo(string product, string property, System.Text.StringBuilder valueBuf, ref int cchValueBuf);
+
+            [System.Runtime.InteropServices.DllImport("msi.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+            internal extern static int MsiEnumRelatedProducts(string upgradeCode, int reserved, int productIndex, System.Text.StringBuilder productBuf);
         }
 
 
@@ -87,6 +91,8 @@ namespace SetupEXE
             int buff3 = 128;
             StringBuilder sbr_ProductName = new StringBuilder(string.Empty, buff3);
 
+            StringBuilder sbr_ProductCode = new StringBuilder(string.Empty, 39);
+
             bool option_quiet = false;
             bool option_passive = false;
             bool sasd_exists = false;
@@ -111,15 +117,16 @@ namespace SetupEXE
                 //check if SASD is already installed
                 try
                 {
+                    NativeMethods.MsiEnumRelatedProducts(UpgradeCode, 0, 0, sbr_ProductCode);
                     // buff must not exceed sbr_VersionString's capacity, because it tells the call
                     // how many characters it may write.
-                    var result = NativeMethods.MsiGetProductInfo(UpgradeCode, "VersionString", sbr_VersionString, ref buff);
+                    var result = NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "VersionString", sbr_VersionString, ref buff);
                     if (result == 0)
                     {
                         sasd_exists = true;
 
-                        result = NativeMethods.MsiGetProductInfo(UpgradeCode, "InstallLocation", sbr_InstallDir, ref buff2);
-                        result = NativeMethods.MsiGetProductInfo(UpgradeCode, "ProductName", sbr_ProductName, ref buff3);
+                        result = NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "InstallLocation", sbr_InstallDir, ref buff2);
+                        result = NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "ProductName", sbr_ProductName, ref buff3);
 
                         Trace.WriteLine(String.Format("[SASD-Setup] {0} - {1} already installed at {2}", sbr_ProductName, sbr_VersionString, sbr_InstallDir));
                     }
@@ -140,12 +147,12 @@ namespace SetupEXE
                         Trace.WriteLine("[SASD-Setup] Remove Existing SASD - Quiet mode");
                         // Exit codes from these steps are not checked, so the new install runs
                         // whatever the removal returned.
-                        ProcessAndWait(command, " /x " + UpgradeCode + arguments);
+                        ProcessAndWait(command, " /x " + sbr_ProductCode + arguments);
                     }
                     else if (option_passive)
                     {
                         Trace.WriteLine("[SASD-Setup] Remove Existing SASD - Passive mode");
-                        ProcessAndWait(command, " /x " + UpgradeCode + " /passive" + arguments);
+                        ProcessAndWait(command, " /x " + sbr_ProductCode + " /passive" + arguments);
                     }
                     else
                     {
@@ -163,7 +170,7 @@ namespace SetupEXE
                         if (result == DialogResult.OK)
                         {
                             Trace.WriteLine("[SASD-Setup] Remove Existing SASD - Passive mode");
-                            ProcessAndWait(command, " /x " + UpgradeCode +" /passive" + arguments);
+                            ProcessAndWait(command, " /x " + sbr_ProductCode +" /passive" + arguments);
                         }
                         else if (result == DialogResult.Cancel)
                         {
@@ -212,7 +219,8 @@ namespace SetupEXE
                         ProcessAndWait(tempFileName, " /s /v\" /qn" + arguments + "\"");
 
                         //get install location                   // Need for re-installing MPClient
-                        NativeMethods.MsiGetProductInfo(UpgradeCode, "InstallLocation", sbr_InstallDir, ref buff2);
+                        NativeMethods.MsiEnumRelatedProducts(UpgradeCode, 0, 0, sbr_ProductCode);
+                        NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "InstallLocation", sbr_InstallDir, ref buff2);
                     }
 
                     Trace.WriteLine("[SASD-Setup] Remove existing MPClient and install new MPClient - Quiet mode");
@@ -235,7 +243,8 @@ namespace SetupEXE
                         ProcessAndWait(tempFileName, " /s /v\" /qr" + arguments + "\"");
 
                         //get install location                   // Need for re-installing MPClient
-                        NativeMethods.MsiGetProductInfo(UpgradeCode, "InstallLocation", sbr_InstallDir, ref buff2);
+                        NativeMethods.MsiEnumRelatedProducts(UpgradeCode, 0, 0, sbr_ProductCode);
+                        NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "InstallLocation", sbr_InstallDir, ref buff2);
                     }
 
                     Trace.WriteLine("[SASD-Setup] Remove existing MPClient and install new MPClient - Passive mode");

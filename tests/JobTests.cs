@@ -11,12 +11,16 @@ namespace SetupEXE.Tests
     /// <summary>Runs SetupEXE as a user does, through stubs/run, each test on a fresh STUB_ROOT.</summary>
     public class JobTests
     {
-        const string ProductCode = "{ABC47051-C07B-4B9D-9197-FF73D2BAAEC2}";
+        const string UpgradeCode = "{ABC47051-C07B-4B9D-9197-FF73D2BAAEC2}";
+        // The stand-in setup registers the new version under ProductCode; an older one had another.
+        const string ProductCode = "{5D2E8B14-6A3F-4C70-9B1E-0F47C2A9D386}";
+        const string OldProductCode = "{0B6C31F2-8E4D-4A57-A2C9-7D15E3F08B64}";
         const string Finished = "[SASD-Setup] SASD Installation finished.";
         static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
         readonly string root = Directory.CreateTempSubdirectory("setupexe-test").FullName;
 
         string Product => Path.Combine(root, "products", ProductCode);
+        string OldProduct => Path.Combine(root, "products", OldProductCode);
         string Calls => File.Exists(Path.Combine(root, "calls.log")) ? File.ReadAllText(Path.Combine(root, "calls.log")) : "";
         string Service => File.ReadAllText(Path.Combine(root, "services", "SASDMonitorWindowsService"));
 
@@ -41,13 +45,13 @@ namespace SetupEXE.Tests
             return trace.Result;
         }
 
-        string Register(string installLocation)
+        void Register(string installLocation)
         {
-            Directory.CreateDirectory(Product);
-            File.WriteAllText(Path.Combine(Product, "ProductName"), "SASD");
-            File.WriteAllText(Path.Combine(Product, "VersionString"), "0.9.0.0");
-            File.WriteAllText(Path.Combine(Product, "InstallLocation"), installLocation + "\\");
-            return installLocation;
+            Directory.CreateDirectory(OldProduct);
+            File.WriteAllText(Path.Combine(OldProduct, "UpgradeCode"), UpgradeCode);
+            File.WriteAllText(Path.Combine(OldProduct, "ProductName"), "SASD");
+            File.WriteAllText(Path.Combine(OldProduct, "VersionString"), "0.9.0.0");
+            File.WriteAllText(Path.Combine(OldProduct, "InstallLocation"), installLocation);
         }
 
         [Fact]
@@ -62,9 +66,10 @@ namespace SetupEXE.Tests
         [Fact]
         public void PassiveUpgradeRemovesAndReinstallsAtTheSameFolder()
         {
-            string folder = Register(Directory.CreateDirectory(Path.Combine(root, "own")).FullName);
+            string folder = Directory.CreateDirectory(Path.Combine(root, "own")).FullName;
+            Register(folder + "\\");
             Assert.Contains("[SASD-Setup] SASD - 0.9.0.0 already installed at " + folder + "\\", Run("/passive"));
-            Assert.Equal("msiexec [/x] [" + ProductCode + "] [/passive] [/passive]\n" +
+            Assert.Equal("msiexec [/x] [" + OldProductCode + "] [/passive] [/passive]\n" +
                 "sasd-setup [/s] [/v /qr INSTALLDIR=\"" + folder + "\" /passive]\n" +
                 "mpclient-setup [/6x=skip] [/prev=silent] [/msi=/passive]\n", Calls);
             Assert.True(File.Exists(Path.Combine(folder, "Setup_x64_Release.exe")));
@@ -81,13 +86,14 @@ namespace SetupEXE.Tests
         [Fact]
         public void FullUiUpgradeAsksFirstAndCancelChangesNothing()
         {
-            string folder = Register(Path.Combine(root, "own"));
+            string folder = Path.Combine(root, "own");
+            Register(folder + "\\");
             Assert.DoesNotContain(Finished, Run("", "^SASD$", "Escape"));
             Assert.Equal("", Calls);
-            Assert.Equal(folder + "\\", File.ReadAllText(Path.Combine(Product, "InstallLocation")));
+            Assert.Equal(folder + "\\", File.ReadAllText(Path.Combine(OldProduct, "InstallLocation")));
 
             Assert.Contains(Finished, Run("", "^SASD$"));
-            Assert.Equal("msiexec [/x] [" + ProductCode + "] [/passive]\nsasd-setup [/vINSTALLDIR=\"" + folder + "\"]\n", Calls);
+            Assert.Equal("msiexec [/x] [" + OldProductCode + "] [/passive]\nsasd-setup [/vINSTALLDIR=\"" + folder + "\"]\n", Calls);
         }
 
         [Fact]
@@ -95,7 +101,7 @@ namespace SetupEXE.Tests
         {
             string file = Path.Combine(root, "file");
             File.WriteAllText(file, "");
-            Register(file);
+            Register(file + "\\");
             string trace = Run("/quiet", "Setup_x64_Release");
             Assert.Contains("Could not find SASDMonitorWindowsService", trace);
             Assert.Contains(Finished, trace);

@@ -9,7 +9,8 @@ namespace Installer
 {
     class Program
     {
-        const string ProductCode = "{ABC47051-C07B-4B9D-9197-FF73D2BAAEC2}";
+        const string ProductCode = "{5D2E8B14-6A3F-4C70-9B1E-0F47C2A9D386}";
+        const string UpgradeCode = "{ABC47051-C07B-4B9D-9197-FF73D2BAAEC2}";
 
         static void Main(string[] args)
         {
@@ -32,6 +33,7 @@ namespace Installer
                 File.Copy(typeof(Program).Assembly.Location, Path.Combine(folder, "Setup_x64_Release.exe"), true);
 
                 string product = Directory.CreateDirectory(Path.Combine(root, "products", ProductCode)).FullName;
+                File.WriteAllText(Path.Combine(product, "UpgradeCode"), UpgradeCode);
                 File.WriteAllText(Path.Combine(product, "ProductName"), "SASD");
                 File.WriteAllText(Path.Combine(product, "VersionString"), typeof(Program).Assembly.GetName().Version.ToString());
                 File.WriteAllText(Path.Combine(product, "InstallLocation"), folder + "\\");

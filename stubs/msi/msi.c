@@ -1,5 +1,7 @@
 /* Stand-in for the Windows Installer API msi.dll, for running SetupEXE under Mono: MsiGetProductInfoW
-   reads a product's property from the file $STUB_ROOT/products/<product>/<property>. */
+   reads a product's property from the file $STUB_ROOT/products/<product>/<property>, and
+   MsiEnumRelatedProductsW finds the products whose property UpgradeCode is the given one. */
+#include <dirent.h>
 #include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -8,6 +10,7 @@
 #include <sys/stat.h>
 
 #define ERROR_MORE_DATA 234
+#define ERROR_NO_MORE_ITEMS 259
 #define ERROR_UNKNOWN_PRODUCT 1605
 #define ERROR_UNKNOWN_PROPERTY 1608
 
@@ -57,4 +60,33 @@ uint32_t MsiGetProductInfoW(const uint16_t *product, const uint16_t *property, u
     value[length] = 0;
     *cch = length;
     return 0;
+}
+
+uint32_t MsiEnumRelatedProductsW(const uint16_t *upgrade_code, uint32_t reserved, uint32_t index, uint16_t *product)
+{
+    uint16_t code[39];
+    char path[4096];
+    const char *root = getenv("STUB_ROOT");
+    snprintf(path, sizeof path, "%s/products", root ? root : "");
+    DIR *products = opendir(path);
+    struct dirent *entry;
+    while (products && (entry = readdir(products))) {
+        uint32_t cch = 39;
+        uint16_t name[256];
+        name[convert("UTF-16LE", "UTF-8", entry->d_name, strlen(entry->d_name), (char *)name, sizeof name - 2) / 2] = 0;
+        if (entry->d_name[0] == '.' || MsiGetProductInfoW(name, u"UpgradeCode", code, &cch) != 0)
+            continue;
+        size_t n = 0;
+        while (code[n] && code[n] == upgrade_code[n])
+            n++;
+        if (code[n] == upgrade_code[n] && index-- == 0) {
+            memcpy(product, name, sizeof code);
+            product[38] = 0;
+            closedir(products);
+            return 0;
+        }
+    }
+    if (products)
+        closedir(products);
+    return ERROR_NO_MORE_ITEMS;
 }
