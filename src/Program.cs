@@ -209,9 +209,9 @@ namespace SetupEXE
                     {
                         Trace.WriteLine(String.Format("[SASD-Setup] Install SASD {0} - Quiet mode - at {1}", Application.ProductVersion, sbr_InstallDir));
                         // The text after /v is handed on as one quoted string, so the inner quotes
-                        // around INSTALLDIR are escaped as \". The forwarded arguments already
-                        // hold /quiet here.
-                        ProcessAndWait(tempFileName, " /s /v\" /qn INSTALLDIR=\\\"" + sbr_InstallDir + "\"" + arguments + "\"");
+                        // around INSTALLDIR are escaped as \", after the folder's trailing \ is trimmed so
+                        // that it escapes nothing. The forwarded arguments already hold /quiet here.
+                        ProcessAndWait(tempFileName, " /s /v\" /qn INSTALLDIR=\\\"" + sbr_InstallDir.ToString().TrimEnd('\\') + "\\\"" + arguments + "\"");
                     }
                     else
                     {
@@ -235,7 +235,7 @@ namespace SetupEXE
                     if (sasd_exists)
                     {
                         Trace.WriteLine(String.Format("[SASD-Setup] Install SASD {0} - Passive mode - at {1}", Application.ProductVersion, sbr_InstallDir));
-                        ProcessAndWait(tempFileName, " /s /v\" /qr INSTALLDIR=\\\"" + sbr_InstallDir + "\"" + arguments + "\"");
+                        ProcessAndWait(tempFileName, " /s /v\" /qr INSTALLDIR=\\\"" + sbr_InstallDir.ToString().TrimEnd('\\') + "\\\"" + arguments + "\"");
                     }
                     else
                     {
@@ -257,7 +257,7 @@ namespace SetupEXE
                     if (sasd_exists)
                     {
                         Trace.WriteLine(String.Format("[SASD-Setup] Install SASD {0} and re-install MPClient - Full UI mode", Application.ProductVersion));
-                        ProcessAndWait(tempFileName, " /v\"INSTALLDIR=\\\"" + sbr_InstallDir + "\"" + arguments + "\"");
+                        ProcessAndWait(tempFileName, " /v\"INSTALLDIR=\\\"" + sbr_InstallDir.ToString().TrimEnd('\\') + "\\\"" + arguments + "\"");
                     }
                     else
                     {

@@ -86,11 +86,12 @@ namespace SetupEXE.Tests
         [Fact]
         public void FullUiUpgradeAsksFirstAndCancelChangesNothing()
         {
+            // Here InstallLocation has no trailing \, and INSTALLDIR is still handed on whole.
             string folder = Path.Combine(root, "own");
-            Register(folder + "\\");
+            Register(folder);
             Assert.DoesNotContain(Finished, Run("", "^SASD$", "Escape"));
             Assert.Equal("", Calls);
-            Assert.Equal(folder + "\\", File.ReadAllText(Path.Combine(OldProduct, "InstallLocation")));
+            Assert.Equal(folder, File.ReadAllText(Path.Combine(OldProduct, "InstallLocation")));
 
             Assert.Contains(Finished, Run("", "^SASD$"));
             Assert.Equal("msiexec [/x] [" + OldProductCode + "] [/passive]\nsasd-setup [/vINSTALLDIR=\"" + folder + "\"]\n", Calls);
