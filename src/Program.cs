@@ -198,10 +198,11 @@ namespace SetupEXE
 
 
                 Trace.WriteLine("[SASD-Setup] Get SASD/VP Installer - Write from resource to temp file");
-                FileStream BW = new FileStream(tempFileName, FileMode.Create, FileAccess.Write);
-                BW.Write(resource, 0, resource.Length);
                 // The stream is closed before the file is run so it is not held open.
-                BW.Close();
+                using (FileStream BW = new FileStream(tempFileName, FileMode.Create, FileAccess.Write))
+                {
+                    BW.Write(resource, 0, resource.Length);
+                }
 
                 if (option_quiet)
                 {
