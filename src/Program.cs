@@ -268,6 +268,7 @@ namespace SetupEXE
                 }
                 // This is reached only if no step above threw.
                 File.Delete(tempFileName);
+                File.Delete(Path.ChangeExtension(tempFileName, ".tmp"));
 
             }
             catch (Exception ex)
