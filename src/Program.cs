@@ -82,14 +82,14 @@ namespace SetupEXE
             string MPC_setup = "Setup_x64_Release.exe";
 
             //helper variables
-            int buff = 32;
-            StringBuilder sbr_VersionString = new StringBuilder(string.Empty, buff);
+            int size_VersionString = 32;
+            StringBuilder sbr_VersionString = new StringBuilder(string.Empty, size_VersionString);
 
-            int buff2 = 512;
-            StringBuilder sbr_InstallDir = new StringBuilder(string.Empty, buff2);
+            int size_InstallDir = 512;
+            StringBuilder sbr_InstallDir = new StringBuilder(string.Empty, size_InstallDir);
 
-            int buff3 = 128;
-            StringBuilder sbr_ProductName = new StringBuilder(string.Empty, buff3);
+            int size_ProductName = 128;
+            StringBuilder sbr_ProductName = new StringBuilder(string.Empty, size_ProductName);
 
             StringBuilder sbr_ProductCode = new StringBuilder(string.Empty, 39);
 
@@ -118,15 +118,15 @@ namespace SetupEXE
                 try
                 {
                     NativeMethods.MsiEnumRelatedProducts(UpgradeCode, 0, 0, sbr_ProductCode);
-                    // buff must not exceed sbr_VersionString's capacity, because it tells the call
+                    // size_VersionString must not exceed sbr_VersionString's capacity, because it tells the call
                     // how many characters it may write.
-                    var result = NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "VersionString", sbr_VersionString, ref buff);
+                    var result = NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "VersionString", sbr_VersionString, ref size_VersionString);
                     if (result == 0)
                     {
                         sasd_exists = true;
 
-                        result = NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "InstallLocation", sbr_InstallDir, ref buff2);
-                        result = NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "ProductName", sbr_ProductName, ref buff3);
+                        result = NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "InstallLocation", sbr_InstallDir, ref size_InstallDir);
+                        result = NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "ProductName", sbr_ProductName, ref size_ProductName);
 
                         Trace.WriteLine(String.Format("[SASD-Setup] {0} - {1} already installed at {2}", sbr_ProductName, sbr_VersionString, sbr_InstallDir));
                     }
@@ -221,7 +221,7 @@ namespace SetupEXE
 
                         //get install location                   // Need for re-installing MPClient
                         NativeMethods.MsiEnumRelatedProducts(UpgradeCode, 0, 0, sbr_ProductCode);
-                        NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "InstallLocation", sbr_InstallDir, ref buff2);
+                        NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "InstallLocation", sbr_InstallDir, ref size_InstallDir);
                     }
 
                     Trace.WriteLine("[SASD-Setup] Remove existing MPClient and install new MPClient - Quiet mode");
@@ -245,7 +245,7 @@ namespace SetupEXE
 
                         //get install location                   // Need for re-installing MPClient
                         NativeMethods.MsiEnumRelatedProducts(UpgradeCode, 0, 0, sbr_ProductCode);
-                        NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "InstallLocation", sbr_InstallDir, ref buff2);
+                        NativeMethods.MsiGetProductInfo(sbr_ProductCode.ToString(), "InstallLocation", sbr_InstallDir, ref size_InstallDir);
                     }
 
                     Trace.WriteLine("[SASD-Setup] Remove existing MPClient and install new MPClient - Passive mode");
