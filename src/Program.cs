@@ -199,9 +199,9 @@ namespace SetupEXE
 
                 Trace.WriteLine("[SASD-Setup] Get SASD/VP Installer - Write from resource to temp file");
                 // The stream is closed before the file is run so it is not held open.
-                using (FileStream BW = new FileStream(tempFileName, FileMode.Create, FileAccess.Write))
+                using (FileStream stream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write))
                 {
-                    BW.Write(resource, 0, resource.Length);
+                    stream.Write(resource, 0, resource.Length);
                 }
 
                 if (option_quiet)
