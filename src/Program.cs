@@ -282,8 +282,8 @@ namespace SetupEXE
             {
                 // The list is checked first because a ServiceController made with an unknown name
                 // throws only once Status is read.
-                var service = ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals("SASDMonitorWindowsService"));
-                if (service)
+                var service_exists = ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals("SASDMonitorWindowsService"));
+                if (service_exists)
                 {
                     ServiceController sc = new ServiceController("SASDMonitorWindowsService");
                     Trace.WriteLine(String.Format("[SASD-Setup] Monitor Service status : {0}", sc.Status.ToString()));
